@@ -18,7 +18,11 @@ public sealed class LabTests : IDisposable
     string SaveFile => Path.Combine(home, ".config", "unity3d", "StrideLab", "training.json");
 
     public LabTests() => Environment.SetEnvironmentVariable("HOME", home);
-    public void Dispose() => Player.Quit();
+    public void Dispose()
+    {
+        Player.Quit();
+        Directory.Delete(home, true);
+    }
 
     static Lab Start()
     {
@@ -32,10 +36,10 @@ public sealed class LabTests : IDisposable
         for (int i = 0; i < 100000 && lab.generation < generation; i++) lab.Tick();
     }
 
-    static string Screen(string typed = null)
+    string Screen(string typed = null)
     {
         Player.Frame(typed);
-        var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".txt");
+        var path = Path.Combine(home, "capture.txt");
         ScreenCapture.CaptureScreenshot(path);
         return File.ReadAllText(path);
     }

@@ -128,8 +128,8 @@ namespace UnityEngine
         static void Notify(Collider2D self, Collider2D other, string message)
         {
             var target = self.attachedRigidbody?.gameObject ?? self.gameObject;
-            foreach (var component in target.components.ToArray())
-                if (component is MonoBehaviour) MonoBehaviour.Send(component, message, new Collision2D { collider = other });
+            for (int i = 0; i < target.components.Count; i++)
+                if (target.components[i] is MonoBehaviour behaviour) MonoBehaviour.Send(behaviour, message, new Collision2D { collider = other });
         }
 
         public static RaycastHit2D Raycast(Vector2 origin, Vector2 direction, float distance, int layerMask)
@@ -257,7 +257,7 @@ namespace UnityEngine
         }
     }
 
-    public class Collider2D : Component
+    public abstract class Collider2D : Component
     {
         static int lastId;
         internal int id;
@@ -269,7 +269,7 @@ namespace UnityEngine
 
         public PhysicsMaterial2D sharedMaterial { get => material; set { material = value; Dirty(); } }
         internal Rigidbody2D attachedRigidbody => owner;
-        internal virtual Vector2 Size => Vector2.up;
+        internal abstract Vector2 Size { get; }
 
         internal void Dirty() { dirty = true; Physics2D.Changed(); }
         internal override void Added() { id = ++lastId; Physics2D.colliders[id] = this; Dirty(); }
