@@ -209,7 +209,7 @@ namespace StrideLab
                 if (Button(new Rect(205 + i * 49, 777, 44, 34), $"{Lab.Speeds[i]}×", lab.speedIndex == i)) lab.speedIndex = i;
             if (Button(new Rect(416, 777, 142, 34), lab.championMode ? "Zurück zum Lernen" : "Champion ansehen", lab.championMode, lab.champion != null)) lab.ToggleChampion();
             // Switching camera mode also drops the close-up and the selection.
-            if (Button(new Rect(568, 777, 108, 34), lab.overview && !lab.closeup ? "Näher heran" : "Ganze Strecke")) { lab.closeup = false; lab.overview = !lab.overview; lab.selected = -1; }
+            if (Button(new Rect(568, 777, 108, 34), lab.overview && !lab.closeup ? "Näher heran" : "Ganze Strecke")) { lab.overview = !lab.overview || lab.closeup; lab.closeup = false; lab.selected = -1; }
             if (Button(new Rect(30, 821, 100, 29), "Speichern")) lab.Save(true);
             if (Button(new Rect(140, 821, 128, 29), "Neu anfangen")) lab.RequestReset();
             Label(285, 826, contentWidth - 300, 22, "Physik mit 8 Gelenken · seitlich geführt · Balancehilfe an", tiny);

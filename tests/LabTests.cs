@@ -255,7 +255,7 @@ public sealed class LabTests : IDisposable
         Assert.True(lab.closeup);
         Assert.Contains($"{lab.robots[lab.selected].name} · +", Screen());
         Player.Frame("click 600 790");
-        Assert.False(lab.closeup || lab.overview);
+        Assert.True(lab.overview && !lab.closeup);
         Assert.Equal(-1, lab.selected);
     }
 
