@@ -245,10 +245,9 @@ namespace UnityEngine
     public sealed class Material : Object
     {
         public Color color;
-        readonly Dictionary<string, float> floats = new Dictionary<string, float>();
         public Material(Shader shader) { name = shader?.name ?? ""; }
         public Material(Material source) { name = source.name; color = source.color; }
-        public void SetFloat(string property, float value) => floats[property] = value;
+        public void SetFloat(string property, float value) { }
     }
 
     public static class Resources

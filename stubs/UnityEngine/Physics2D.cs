@@ -37,6 +37,7 @@ namespace UnityEngine
         const string Shim = "box2dshim";
         [DllImport(Shim)] internal static extern IntPtr s2_world_new();
         [DllImport(Shim)] internal static extern void s2_world_ignore(IntPtr world, int a, int b, int ignore);
+        [DllImport(Shim)] internal static extern int s2_world_ignored(IntPtr world, int a, int b);
         [DllImport(Shim)] internal static extern void s2_world_step(IntPtr world, float dt, float gx, float gy, int velocityIterations, int positionIterations);
         [DllImport(Shim)] internal static extern int s2_world_contacts(IntPtr world, IntPtr[] pairs, int capacity);
         [DllImport(Shim)] internal static extern int s2_world_raycast(IntPtr world, float x, float y, float dx, float dy, float distance, uint mask);
@@ -65,7 +66,6 @@ namespace UnityEngine
         internal static readonly List<Rigidbody2D> bodies = new List<Rigidbody2D>();
         internal static readonly Dictionary<int, Collider2D> colliders = new Dictionary<int, Collider2D>();
         internal static readonly List<HingeJoint2D> joints = new List<HingeJoint2D>();
-        static readonly uint[] ignored = new uint[32];
         static IntPtr world;
         static bool changed;
         static HashSet<long> touching = new HashSet<long>(), touchingNow = new HashSet<long>();
@@ -74,14 +74,8 @@ namespace UnityEngine
         internal static IntPtr World => world != IntPtr.Zero ? world : world = Native.s2_world_new();
         internal static void Changed() => changed = true;
 
-        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore)
-        {
-            if (ignore) { ignored[layer1] |= 1u << layer2; ignored[layer2] |= 1u << layer1; }
-            else { ignored[layer1] &= ~(1u << layer2); ignored[layer2] &= ~(1u << layer1); }
-            Native.s2_world_ignore(World, layer1, layer2, ignore ? 1 : 0);
-        }
-
-        public static bool GetIgnoreLayerCollision(int layer1, int layer2) => (ignored[layer1] >> layer2 & 1) != 0;
+        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore) => Native.s2_world_ignore(World, layer1, layer2, ignore ? 1 : 0);
+        public static bool GetIgnoreLayerCollision(int layer1, int layer2) => Native.s2_world_ignored(World, layer1, layer2) != 0;
 
         /// <summary>Builds what was added or changed, then moves each body whose Transform code moved.</summary>
         public static void SyncTransforms()

@@ -34,6 +34,8 @@ void s2_world_ignore(World* w, int a, int b, int ignore) {
     else { w->filter.ignore[a] &= ~(1u << b); w->filter.ignore[b] &= ~(1u << a); }
 }
 
+int s2_world_ignored(World* w, int a, int b) { return w->filter.ignore[a] >> b & 1; }
+
 void s2_world_step(World* w, float dt, float gx, float gy, int velocityIterations, int positionIterations) {
     w->world.SetGravity(b2Vec2(gx, gy));
     w->world.Step(dt, velocityIterations, positionIterations);
