@@ -105,7 +105,7 @@ namespace StrideLab
             Fill(new Rect(32, 105, contentWidth - 64, 3), rule);
             // The orange bar is the share of the 14 s episode already run; at 7 s it covers half
             // the rule.
-            Fill(new Rect(32, 105, (contentWidth - 64) * Mathf.Clamp01(lab.episodeTime / 14f), 3), Course.Orange);
+            Fill(new Rect(32, 105, (contentWidth - 64) * Mathf.Clamp01(lab.episodeTime / Lab.EpisodeLength), 3), Course.Orange);
             if (lab.paused)
             {
                 Fill(new Rect(contentWidth * 0.5f - 110, 150, 220, 42), paper);
@@ -134,7 +134,7 @@ namespace StrideLab
             // This is a sorted copy for display only. The loop reads the first 12 entries, so it
             // needs at least 12 robots.
             var robots = lab.robots.OrderByDescending(r => r.distance).ToArray();
-            for (int i = 0; i < 12; i++)
+            for (int i = 0; i < Lab.VisibleRobots; i++)
             {
                 var robot = robots[i];
                 float y = 441 + i * 22;

@@ -75,7 +75,7 @@ namespace StrideLab
         public int cleared;
         public bool alive = true, finished;
         public string endReason = "Lernt";
-        public readonly float[] actions = new float[8];
+        public readonly float[] actions = new float[Brain.Outputs];
         private readonly PlanarBody[] feet = new PlanarBody[2];
         private readonly List<PlanarBody> bodies = new List<PlanarBody>();
         private readonly List<Vector3> initialPositions = new List<Vector3>();
@@ -84,7 +84,7 @@ namespace StrideLab
         /// Layout: 0–1 gait phase; 2–6 torso lean, spin, velocity and height; 7–8 next obstacle;
         /// 9–10 foot contact; 11–18 joint angles; 19–26 joint speeds.
         /// </summary>
-        private readonly float[] state = new float[27];
+        private readonly float[] state = new float[Brain.Inputs];
         private readonly Course course;
         private readonly BellyContact belly;
         public readonly float lane;
@@ -310,7 +310,7 @@ namespace StrideLab
                 reward -= 2f;
                 Stop("Bauch am Boden");
             }
-            else if (torso.position.x >= 26f)
+            else if (torso.position.x >= Course.Finish)
             {
                 reward += 30f;
                 finished = true;
