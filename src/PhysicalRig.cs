@@ -123,12 +123,12 @@ namespace StrideLab
                 joints[side * 2] = Joint(thigh, torso, new Vector3(0, 1.235f, z), -65, 65, 42);
                 joints[side * 2 + 1] = Joint(shin, thigh, new Vector3(0, .715f, z), -110, 8, 32);
 
-                float zz = lane + (side == 0 ? -.36f : .36f);
-                var upper = Part("Upper arm " + side, new Vector3(0, 1.54f, zz), new Vector3(.15f, .36f, .15f), .35f, color);
-                var lower = Part("Forearm " + side, new Vector3(0, 1.16f, zz), new Vector3(.13f, .34f, .14f), .25f, Course.Porcelain);
+                float armZ = lane + (side == 0 ? -.36f : .36f);
+                var upper = Part("Upper arm " + side, new Vector3(0, 1.54f, armZ), new Vector3(.15f, .36f, .15f), .35f, color);
+                var lower = Part("Forearm " + side, new Vector3(0, 1.16f, armZ), new Vector3(.13f, .34f, .14f), .25f, Course.Porcelain);
                 Decor(lower.transform, "Hand", new Vector3(0, -.2f, 0), Vector3.one * .17f, color, true);
-                joints[4 + side * 2] = Joint(upper, torso, new Vector3(0, 1.73f, zz), -140, 140, 9);
-                joints[5 + side * 2] = Joint(lower, upper, new Vector3(0, 1.35f, zz), -130, 15, 7);
+                joints[4 + side * 2] = Joint(upper, torso, new Vector3(0, 1.73f, armZ), -140, 140, 9);
+                joints[5 + side * 2] = Joint(lower, upper, new Vector3(0, 1.35f, armZ), -130, 15, 7);
             }
             // The spawn pose is recorded after all parts exist. Reset restores it by position in
             // the bodies list.
@@ -142,7 +142,6 @@ namespace StrideLab
         private PlanarBody Part(string label, Vector3 position, Vector3 scale, float mass, Color tint)
         {
             var part = new GameObject(label);
-            part.name = label;
             part.layer = 8;
             part.transform.SetParent(root.transform);
             part.transform.position = position;

@@ -193,8 +193,8 @@ namespace StrideLab
                 Text("Lane label", (lane + 1).ToString("00"), new Vector3(-1.8f, 0.018f, lane * LaneWidth), .9f, Porcelain);
                 // Six 0.23 m squares per lane, with the x position alternating by 0.24 m, form a
                 // checker.
-                for (var finish = 0; finish < 6; finish++)
-                    Box("Finish checker", new Vector3(Finish + finish % 2 * .24f, .016f, lane * LaneWidth - .64f + finish * .23f),
+                for (var square = 0; square < 6; square++)
+                    Box("Finish checker", new Vector3(Finish + square % 2 * .24f, .016f, lane * LaneWidth - .64f + square * .23f),
                         new Vector3(.24f, .018f, .23f), Porcelain, false);
             }
             Box("Start", new Vector3(-.55f, .018f, width / 2 - .8f), new Vector3(.12f, .02f, width), Porcelain, false);
